@@ -128,7 +128,7 @@ public class Program
 			}
 		}
 
-		var builder = WebApplication.CreateBuilder(args);
+		var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, WebRootPath = webRoot });
 
 		// Override the default console logger: use the simple compact format
 		// and filter to warnings and above.
@@ -197,9 +197,6 @@ public class Program
 
 		// Configure Kestrel port
 		builder.WebHost.UseUrls($"http://localhost:{port}");
-
-		// Enable serving frontend build static files via static file middleware
-		builder.Environment.WebRootPath = webRoot;
 
 		var app = builder.Build();
 

@@ -1,0 +1,6 @@
+namespace Catalog.Dashboard;
+
+/// <summary>
+/// Body of POST /api/auth/login
+/// </summary>
+public record LoginRequest(string Username, string Password);

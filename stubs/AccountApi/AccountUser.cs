@@ -1,0 +1,6 @@
+namespace AccountApi;
+
+/// <summary>
+/// One account of users.json
+/// </summary>
+public record AccountUser(string Username, string Email, string Password, long PersonId, string Datacenter, bool Activated);

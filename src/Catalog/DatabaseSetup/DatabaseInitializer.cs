@@ -14,16 +14,13 @@ public class DatabaseInitializer
 	/// Builds the connection string of the dashboard's own role on localhost
 	/// </summary>
 	public static string BuildConnectionString(string dbName, int? dbPort)
-		=> BuildConnectionString(dbName, dbPort, RoleName, RolePassword);
-
-	private static string BuildConnectionString(string dbName, int? dbPort, string username, string? password)
 		=> new NpgsqlConnectionStringBuilder
 		{
 			Host = "localhost",
 			Port = dbPort ?? 5432,
 			Database = dbName,
-			Username = username,
-			Password = password
+			Username = RoleName,
+			Password = RolePassword
 		}.ConnectionString;
 
 	/// <summary>
@@ -50,7 +47,8 @@ public class DatabaseInitializer
 	{
 		try
 		{
-			await using var connection = new NpgsqlConnection(BuildConnectionString("postgres", dbPort, "postgres", null));
+			await using var connection = new NpgsqlConnection(
+				new NpgsqlConnectionStringBuilder(BuildConnectionString("postgres", dbPort)) { Username = "postgres", Password = null }.ConnectionString);
 			await connection.OpenAsync();
 			var created = new List<string>();
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the external account API (see Program.cs).
 namespace AccountApi;
 
 /// <summary>

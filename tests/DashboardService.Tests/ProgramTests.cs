@@ -29,8 +29,9 @@ public class ProgramTests
 			Assert.Contains(dashboard.Output, line => line.StartsWith("[Dashboard] Database: applied") || line.EndsWith("schema is up to date"));
 			var status = await dashboard.Client.GetFromJsonAsync<JsonElement>("/api/setup/status");
 			Assert.Equal(("Connected", "catalog_dashboard_dev"), (status.GetProperty("state").GetString(), status.GetProperty("databaseName").GetString()));
-			Assert.Equal(await File.ReadAllTextAsync(index), await dashboard.Client.GetStringAsync("/"));
-			Assert.Equal(await File.ReadAllTextAsync(index), await dashboard.Client.GetStringAsync("/any/route"));
+			var page = await File.ReadAllTextAsync(index);
+			Assert.Equal(page, await dashboard.Client.GetStringAsync("/"));
+			Assert.Equal(page, await dashboard.Client.GetStringAsync("/any/route"));
 			Assert.Equal(HttpStatusCode.BadRequest, (await dashboard.Client.GetAsync("/ws")).StatusCode);
 		}
 		finally

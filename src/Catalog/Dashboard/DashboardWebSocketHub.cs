@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
-using System.Text.Json;
+using System.Text;
 
 namespace Catalog.Dashboard;
 
@@ -18,7 +18,7 @@ public class DashboardWebSocketHub
 	/// </summary>
 	public void SetLogStore(LogStore logStore)
 	{
-		logStore.EntryAdded += entry => _ = SendToAllAsync(entry);
+		logStore.EntryAdded += line => _ = SendToAllAsync(Encoding.UTF8.GetBytes(line));
 	}
 
 	/// <summary>
@@ -53,11 +53,8 @@ public class DashboardWebSocketHub
 	public Task CloseAllAsync()
 		=> EachOpenSocketAsync(socket => socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Server shutting down", CancellationToken.None));
 
-	private Task SendToAllAsync(LogEntry entry)
-	{
-		var message = JsonSerializer.SerializeToUtf8Bytes(entry, JsonSerializerOptions.Web);
-		return EachOpenSocketAsync(socket => socket.SendAsync(message, WebSocketMessageType.Text, true, CancellationToken.None));
-	}
+	private Task SendToAllAsync(byte[] message)
+		=> EachOpenSocketAsync(socket => socket.SendAsync(message, WebSocketMessageType.Text, true, CancellationToken.None));
 
 	private Task EachOpenSocketAsync(Func<WebSocket, Task> action)
 		=> LockedAsync(async () =>

@@ -17,9 +17,9 @@ public class LogStore : IAsyncDisposable
 	private StreamWriter _file;
 
 	/// <summary>
-	/// Raised after each new entry
+	/// Raised after each new entry, with the JSON line written for it
 	/// </summary>
-	public event Action<LogEntry>? EntryAdded;
+	public event Action<string>? EntryAdded;
 
 	public LogStore(string directory, int bufferCapacity, long maxFileSize, int maxFiles)
 	{
@@ -48,7 +48,7 @@ public class LogStore : IAsyncDisposable
 				Rotate();
 			_file.WriteLine(line);
 		}
-		EntryAdded?.Invoke(entry);
+		EntryAdded?.Invoke(line);
 		return entry;
 	}
 

@@ -105,6 +105,7 @@ public class AuthService
 				{
 					DatacenterCode = datacenterCode,
 					AccessToken = loginResponse.Token,
+					RefreshToken = loginResponse.RefreshToken,
 					TokenExpiresAt = tokenExpiresAt,
 					UserID = (int)loginResponse.User.PersonID,
 					PersonID = loginResponse.User.PersonID,
@@ -116,6 +117,7 @@ public class AuthService
 			{
 				credential.DatacenterCode = datacenterCode;
 				credential.AccessToken = loginResponse.Token;
+				credential.RefreshToken = loginResponse.RefreshToken;
 				credential.TokenExpiresAt = tokenExpiresAt;
 				credential.UserID = (int)loginResponse.User.PersonID;
 				credential.PersonID = loginResponse.User.PersonID;

@@ -7,7 +7,7 @@ namespace DashboardService.Tests;
 
 public class AuthServiceTests
 {
-	private const string Signed = """{"token":"tok","tokenTtl":3600,"user":{"personID":1001,"name":"alice","datacenterID":1}}""";
+	private const string Signed = """{"token":"tok","tokenTtl":3600,"refreshToken":"r1","user":{"personID":1001,"name":"alice","datacenterID":1}}""";
 	private static readonly Lazy<Task<string>> Database = new(async () =>
 	{
 		var connectionString = await TestDatabase.CreateAsync("auth_");
@@ -32,7 +32,12 @@ public class AuthServiceTests
 		Assert.Equal(new LoginResult(true, "alice", "nl", null), await auth.LoginAsync("alice", "secret"));
 		Assert.Equal("https://localhost.gamehub.example/auth/desktop/login", called!.ToString());
 		var credential = Assert.Single(await _db.Credentials.AsNoTracking().ToListAsync());
-		Assert.Equal(("tok", 1001L, "alice", "nl"), (credential.AccessToken, credential.PersonID, credential.Username, credential.DatacenterCode));
+		Assert.Equal(("tok", "r1", 1001L, "alice", "nl"), (credential.AccessToken, credential.RefreshToken, credential.PersonID, credential.Username, credential.DatacenterCode));
+
+		(await _db.Credentials.SingleAsync()).RefreshToken = "stale";
+		await _db.SaveChangesAsync();
+		await auth.LoginAsync("alice", "secret");
+		Assert.Equal("r1", (await _db.Credentials.AsNoTracking().SingleAsync()).RefreshToken);
 	}
 
 	[Fact]

@@ -12,6 +12,8 @@ public class TerminalLoginResponse
 	/// </summary>
 	public int TokenTtl { get; set; }
 
+	public string? RefreshToken { get; set; }
+
 	public TerminalLoginUser? User { get; set; }
 	public TerminalLoginError? Error { get; set; }
 }

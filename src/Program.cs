@@ -69,8 +69,8 @@ public class Program
 		var dbName = args.Contains("--dev") ? "catalog_dashboard_dev" : "catalog_dashboard";
 		// This is null when --db-port= is absent or is not an integer.
 		var dbPort = args.FirstOrDefault(a => a.StartsWith("--db-port=")) is { } dbp
-			&& int.TryParse(dbp.AsSpan("--db-port=".Length), out var dpv)
-			? (int?)dpv
+			&& int.TryParse(dbp.AsSpan("--db-port=".Length), out var parsedDbPort)
+			? (int?)parsedDbPort
 			: null;
 		var connectionString = DatabaseInitializer.BuildConnectionString(dbName, dbPort);
 		var dbInitializer = new DatabaseInitializer();
